@@ -8,7 +8,7 @@ namespace UpgradeAssistant
 {
     class Program
     {
-        static string dbLocation = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\TalvaRa\\ReefLogDB.sdf";
+        static string dbLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalvaRa", "ReefLogDB.sdf");
 
         static void Main(string[] args)
         {

@@ -43,7 +43,7 @@ namespace UpgradeAssistant
 
         static void UpdateClientAppConfig()
         {            
-            string myFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\TalvaRa\\Client\\TalvaRaClient.exe";
+            string myFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalvaRa", "Client", "TalvaRaClient.exe");
             Configuration config = ConfigurationManager.OpenExeConfiguration(myFile);
             config.AppSettings.Settings.Remove("Temp1UpperRange");
             config.AppSettings.Settings.Remove("Temp2UpperRange");
@@ -88,7 +88,7 @@ namespace UpgradeAssistant
 
         static void CopyExistingRelayInfoToDB()
         {
-            string myFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\TalvaRa\\Client\\TalvaRaClient.exe";
+            string myFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalvaRa", "Client", "TalvaRaClient.exe");
             Configuration config = ConfigurationManager.OpenExeConfiguration(myFile);
 
             // Insert into database for each relay

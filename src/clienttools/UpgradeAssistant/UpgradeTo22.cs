@@ -65,7 +65,7 @@ namespace UpgradeAssistant
 
         static void UpdateClientAppConfig()
         {
-            string myFile = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\TalvaRa\\Client\\TalvaRaClient.exe";
+            string myFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TalvaRa", "Client", "TalvaRaClient.exe");
             Configuration config = ConfigurationManager.OpenExeConfiguration(myFile);
             config.AppSettings.Settings.Remove("IsFarenheit");
             config.AppSettings.Settings.Add("IsFarenheit", "true");
