@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -12,6 +14,7 @@ namespace UpgradeAssistant.Tests
         private readonly string home = Directory.CreateTempSubdirectory("upgrade").FullName;
         private readonly string db;
         private readonly string config;
+        private readonly string service;
 
         public UpgradeTests()
         {
@@ -20,6 +23,8 @@ namespace UpgradeAssistant.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(config));
             File.WriteAllText(Path.Combine(home, "TalvaRa", "Client", "TalvaRaClient.exe"), "");
             File.WriteAllText(config, "<configuration><appSettings><add key=\"PhLow\" value=\"7.00\" /></appSettings></configuration>");
+            service = Path.Combine(home, "services", "TalvaRaLogger");
+            Directory.CreateDirectory(Path.GetDirectoryName(service));
         }
 
         public void Dispose()
@@ -62,6 +67,11 @@ namespace UpgradeAssistant.Tests
             Query("INSERT INTO RAVersion (Version) VALUES ('" + version + "')");
         }
 
+        private string Setting(string key)
+        {
+            return XDocument.Load(config).Descendants("add").Where(add => (string)add.Attribute("key") == key).Select(add => (string)add.Attribute("value")).SingleOrDefault();
+        }
+
         [Fact]
         public void NoDatabaseExits()
         {
@@ -80,6 +90,59 @@ namespace UpgradeAssistant.Tests
             Assert.Contains("Nothing to upgrade, database already at current version", output);
             Assert.Equal("2.2", Query("SELECT Version FROM RAVersion"));
             Assert.Equal(configBefore, File.ReadAllText(config));
+        }
+
+        [Fact]
+        public void Database20IsUpgradedTo22WithRelayNamesMovedIn()
+        {
+            File.WriteAllText(db, "");
+            string relays = "";
+            for (int i = 1; i <= 8; i++)
+            {
+                relays += "<add key=\"Relay" + i + "\" value=\"Outlet " + i + "\" />";
+            }
+            File.WriteAllText(config, "<configuration><appSettings>" + relays + "</appSettings></configuration>");
+            File.WriteAllText(service, "Running");
+
+            string output = Run();
+
+            Assert.Contains("Update to 2.1 Complete!", output);
+            Assert.Contains("Update to 2.2 Complete!", output);
+            Assert.Equal("2.2", Query("SELECT Version FROM RAVersion"));
+            for (int i = 1; i <= 8; i++)
+            {
+                Assert.Equal("Outlet " + i, Query("SELECT Relay" + i + "Name FROM RelayBoxes WHERE BoxId = 1"));
+                Assert.Null(Setting("Relay" + i));
+            }
+            Assert.Equal("7.50", Setting("PhLow"));
+            Assert.Equal("8.50", Setting("PhHigh"));
+            Assert.Equal("2.2", Setting("ClientVersion"));
+            Assert.Equal("true", Setting("ShowATO"));
+            Assert.Equal("Running", File.ReadAllText(service));
+        }
+
+        [Fact]
+        public void Database21IsUpgradedTo22Only()
+        {
+            CreateDatabase("2.1");
+            File.WriteAllText(service, "Stopped");
+
+            string output = Run();
+
+            Assert.DoesNotContain("Upgrading to 2.1...", output);
+            Assert.Contains("Update to 2.2 Complete!", output);
+            Assert.Equal("2.2", Query("SELECT Version FROM RAVersion"));
+            Assert.Equal("2.2", Setting("ClientVersion"));
+            Assert.Equal("7.00", Setting("PhLow"));
+            Assert.Equal("Stopped", File.ReadAllText(service));
+        }
+
+        [Fact]
+        public void MissingRelayNameStopsTheUpgrade()
+        {
+            File.WriteAllText(db, "");
+
+            Assert.Contains("ERROR DURING UPGRADE!", Run());
         }
     }
 }
