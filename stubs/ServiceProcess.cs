@@ -17,17 +17,19 @@ namespace System.ServiceProcess
     public class ServiceController
     {
         private static readonly string folder = Path.Combine(Path.GetTempPath(), "services");
+        private readonly string statusFile;
 
         public ServiceController(string name)
         {
             ServiceName = name;
+            statusFile = Path.Combine(folder, name);
         }
 
         public string ServiceName { get; private set; }
 
         public ServiceControllerStatus Status
         {
-            get { return Enum.Parse<ServiceControllerStatus>(File.ReadAllText(Path.Combine(folder, ServiceName)).Trim()); }
+            get { return Enum.Parse<ServiceControllerStatus>(File.ReadAllText(statusFile).Trim()); }
         }
 
         public static ServiceController[] GetServices()
@@ -41,12 +43,12 @@ namespace System.ServiceProcess
 
         public void Stop()
         {
-            File.WriteAllText(Path.Combine(folder, ServiceName), ServiceControllerStatus.Stopped.ToString());
+            File.WriteAllText(statusFile, ServiceControllerStatus.Stopped.ToString());
         }
 
         public void Start()
         {
-            File.WriteAllText(Path.Combine(folder, ServiceName), ServiceControllerStatus.Running.ToString());
+            File.WriteAllText(statusFile, ServiceControllerStatus.Running.ToString());
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)
