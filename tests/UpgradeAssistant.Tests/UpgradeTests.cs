@@ -142,7 +142,11 @@ namespace UpgradeAssistant.Tests
         {
             File.WriteAllText(db, "");
 
-            Assert.Contains("ERROR DURING UPGRADE!", Run());
+            string output = Run();
+
+            Assert.Contains("ERROR DURING UPGRADE!", output);
+            Assert.DoesNotContain("Upgrading to 2.2...", output);
+            Assert.NotEqual("2.2", Query("SELECT Version FROM RAVersion"));
         }
     }
 }

@@ -72,8 +72,10 @@ namespace UpgradeAssistant
             switch (ClientVersion)
             {
                 case CurrentClientVersion.Version20:
-                    UpgradeTo21.Upgrade(dbLocation);
-                    UpgradeTo22.Upgrade(dbLocation);
+                    if (UpgradeTo21.Upgrade(dbLocation))
+                    {
+                        UpgradeTo22.Upgrade(dbLocation);
+                    }
                     break;
                 case CurrentClientVersion.Version21:
                     UpgradeTo22.Upgrade(dbLocation);

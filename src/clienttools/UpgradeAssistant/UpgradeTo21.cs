@@ -12,7 +12,7 @@ namespace UpgradeAssistant
     static class UpgradeTo21
     {
         static string dbPath = "";
-        internal static void Upgrade(string connStr)
+        internal static bool Upgrade(string connStr)
         {
             try
             {
@@ -31,6 +31,7 @@ namespace UpgradeAssistant
                 UpdateClientAppConfig();
                 Console.WriteLine("Update to 2.1 Complete!");
                 Thread.Sleep(3000);                
+                return true;
             }
             catch (Exception ex)
             {
@@ -38,6 +39,7 @@ namespace UpgradeAssistant
                 Console.WriteLine(ex.Message);
                 Console.WriteLine(ex.StackTrace);
                 Console.ReadLine();
+                return false;
             }
         }
 
