@@ -12,11 +12,11 @@ namespace UpgradeAssistant
     static class UpgradeTo21
     {
         static string dbPath = "";
-        internal static bool Upgrade(string connStr)
+        internal static bool Upgrade(string dbLocation)
         {
             try
             {
-                dbPath = connStr;
+                dbPath = dbLocation;
                 Console.WriteLine("Upgrading to 2.1...");
                 Thread.Sleep(2250);
                 Console.WriteLine("Updating Database...");

@@ -12,11 +12,11 @@ namespace UpgradeAssistant
     class UpgradeTo22
     {
         static string dbPath = "";
-        internal static void Upgrade(string connStr)
+        internal static void Upgrade(string dbLocation)
         {
             try
             {
-                dbPath = connStr;
+                dbPath = dbLocation;
                 Console.WriteLine("\r\nUpgrading to 2.2...");
                 Thread.Sleep(2250);                
                 Console.WriteLine("Updating Database...");
