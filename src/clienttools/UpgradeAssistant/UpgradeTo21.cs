@@ -65,8 +65,8 @@ namespace UpgradeAssistant
         static void UpgradeDB()
         {
             Assembly _assembly = Assembly.GetExecutingAssembly();
-            Stream _textStreamReader = _assembly.GetManifestResourceStream(_assembly.GetName().Name + ".sql_2_1.txt");
-            StreamReader reader = new StreamReader(_textStreamReader);
+            Stream _textStream = _assembly.GetManifestResourceStream(_assembly.GetName().Name + ".sql_2_1.txt");
+            StreamReader reader = new StreamReader(_textStream);
             string sql = reader.ReadToEnd();
             using (SqlCeConnection conn = new SqlCeConnection("DataSource = " + dbPath))
             {

@@ -40,8 +40,8 @@ namespace UpgradeAssistant
         static void UpgradeDB()
         {
             Assembly _assembly = Assembly.GetExecutingAssembly();
-            Stream _textStreamReader = _assembly.GetManifestResourceStream(_assembly.GetName().Name + ".sql_2_2.txt");
-            StreamReader reader = new StreamReader(_textStreamReader);
+            Stream _textStream = _assembly.GetManifestResourceStream(_assembly.GetName().Name + ".sql_2_2.txt");
+            StreamReader reader = new StreamReader(_textStream);
             string sql = reader.ReadToEnd();
             using (SqlCeConnection conn = new SqlCeConnection("DataSource = " + dbPath))
             {
